@@ -124,12 +124,10 @@ namespace Print3dServer
                         var request = encoder.ReadMessage(new ArraySegment<byte>(ReadBytes(stream, ReadSize(stream))), _buffers);
                         var reply = encoder.WriteMessage(Dispatch(request), int.MaxValue, _buffers);
                         stream.WriteByte(0x06);
-                        for (var size = reply.Count; ; size >>= 7)
-                        {
-                            stream.WriteByte((byte)(size < 0x80 ? size : size & 0x7F | 0x80));
-                            if (size < 0x80)
-                                break;
-                        }
+                        var size = reply.Count;
+                        for (; size >= 0x80; size >>= 7)
+                            stream.WriteByte((byte)(size & 0x7F | 0x80));
+                        stream.WriteByte((byte)size);
                         stream.Write(reply.Array, reply.Offset, reply.Count);
                         _buffers.ReturnBuffer(reply.Array);
                     }
@@ -172,8 +170,9 @@ namespace Print3dServer
             var action = request.Headers.Action;
             var operation = action.Substring(action.LastIndexOf('/') + 1);
             var contract = typeof(IServiceContract);
-            var parameters = (contract.GetMethod(operation) ?? contract.GetMethod("Begin" + operation)).GetParameters();
-            var resultType = (contract.GetMethod(operation) ?? contract.GetMethod("End" + operation)).ReturnType;
+            var method = contract.GetMethod(operation);
+            var parameters = (method ?? contract.GetMethod("Begin" + operation)).GetParameters();
+            var resultType = (method ?? contract.GetMethod("End" + operation)).ReturnType;
 
             var reader = request.GetReaderAtBodyContents();
             reader.ReadStartElement();
@@ -344,8 +343,7 @@ namespace Print3dServer
                         _filterDriverEnabled = c.Enable;
                         break;
                     case UpdateDriverParameters.EnableFilterDriver c:
-                        foreach (var driverId in c.DriverIds)
-                            Get(_drivers, driverId).Info.Enabled = c.Enable;
+                        GetAll(_drivers, c.DriverIds).ForEach(driver => driver.Info.Enabled = c.Enable);
                         break;
                     case UpdateDriverParameters.EnableFilterDriverForDriver c:
                         var filter = Get(_drivers, c.FilterDriverId).Info;
