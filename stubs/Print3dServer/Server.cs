@@ -221,6 +221,9 @@ namespace Print3dServer
 
         private static List<T> GetAll<T>(Dictionary<Guid, T> objects, Guid[] ids) => ids.Select(id => Get(objects, id)).ToList();
 
+        private static Guid[] AddOrRemove(Guid[] ids, Guid[] changed, bool add) =>
+            add ? ids.Union(changed).ToArray() : ids.Except(changed).ToArray();
+
         private static Fault NoSuchObject(Guid id) =>
             new Fault(new NoSuchObjectFaultContract { ObjectId = id }, $"No object has the id {id}.");
 
@@ -297,7 +300,7 @@ namespace Print3dServer
             else if (queueId == Guid.Empty)
                 _allQueueDrivers.ExceptWith(driverIds);
             foreach (var queue in queues)
-                queue.DriverIds = assign ? queue.DriverIds.Union(driverIds).ToArray() : queue.DriverIds.Except(driverIds).ToArray();
+                queue.DriverIds = AddOrRemove(queue.DriverIds, driverIds, assign);
             if (!assign)
                 _startedDrivers.RemoveWhere(s => driverIds.Contains(s.Driver) && (queueId == Guid.Empty || s.Queue == queueId));
         }
@@ -348,20 +351,17 @@ namespace Print3dServer
                     case UpdateDriverParameters.EnableFilterDriverForDriver c:
                         var filter = Get(_drivers, c.FilterDriverId).Info;
                         GetAll(_drivers, c.DriverIds);
-                        filter.ExcludedDriverIds = Exclude(filter.ExcludedDriverIds, c.DriverIds, c.Enable);
+                        filter.ExcludedDriverIds = AddOrRemove(filter.ExcludedDriverIds, c.DriverIds, !c.Enable);
                         break;
                     case UpdateDriverParameters.EnableFilterDriverForQueue c:
                         filter = Get(_drivers, c.FilterDriverId).Info;
                         GetAll(_queues, c.QueueIds);
-                        filter.ExcludedQueueIds = Exclude(filter.ExcludedQueueIds, c.QueueIds, c.Enable);
+                        filter.ExcludedQueueIds = AddOrRemove(filter.ExcludedQueueIds, c.QueueIds, !c.Enable);
                         break;
                 }
             }
             return null;
         }
-
-        private static Guid[] Exclude(Guid[] excluded, Guid[] ids, bool enable) =>
-            enable ? excluded.Except(ids).ToArray() : excluded.Union(ids).ToArray();
 
         private ControlServerResult StartDriver(Guid queueId, Guid driverId)
         {
